@@ -135,7 +135,7 @@ namespace RenbeRix
         void HandleLine(string line){
             if(!line.StartsWith("@@ALRINIA@@")) return;
             try {
-                var item=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(line.Substring(7));
+                var item=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(line.Substring(11));
                 string kind=Convert.ToString(item["kind"]), text=Convert.ToString(item["message"]);
                 UI(delegate {
                     if(kind=="log") Append(text); else { status.Text=text;
