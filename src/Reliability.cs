@@ -35,24 +35,24 @@ namespace RenbeRix {
         // action at the same title is evidence, so it must halt instead of
         // being silently deleted and recreated.
         internal static void Disarm() {
-            dynamic e = null;
-            dynamic h = null;
-            dynamic p = null;
+            dynamic service = null;
+            dynamic folder = null;
+            dynamic task = null;
             try {
-                e = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
-                e.Connect();
-                h = e.GetFolder("\\");
-                p = GetTaskOrNull(h, TaskName);
-                if (p != null) {
-                    dynamic actions = p.Definition.Actions;
+                service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                service.Connect();
+                folder = service.GetFolder("\\");
+                task = GetTaskOrNull(folder, TaskName);
+                if (task != null) {
+                    dynamic actions = task.Definition.Actions;
                     if (actions.Count != 1 || !IsOurAction((string)actions[1].Path, (string)actions[1].Arguments))
                         throw new IOException("Otomatik açılma görevinin içeriği beklenenden farklı; görev değiştirilmedi.");
-                    h.DeleteTask(TaskName, 0);
-                    Release(p); p = null;
-                    p = GetTaskOrNull(h, TaskName);
-                    if (p != null) throw new IOException("Otomatik açılma görevi kaldırılamadı.");
+                    folder.DeleteTask(TaskName, 0);
+                    Release(task); task = null;
+                    task = GetTaskOrNull(folder, TaskName);
+                    if (task != null) throw new IOException("Otomatik açılma görevi kaldırılamadı.");
                 }
-            } finally { Release(p); Release(h); Release(e); }
+            } finally { Release(task); Release(folder); Release(service); }
         }
         private static dynamic Definition(dynamic service, string run) {
             if (!Package.IsChild(run, Package.Root)) throw new IOException("Devam klasörü kapsam dışı.");
@@ -78,28 +78,28 @@ namespace RenbeRix {
             Package.Validate(run);
             if (!Package.HasCurrentExecutable(run)) throw new IOException("Devam uygulamasının sürümü doğrulanamadı.");
             Disarm();
-            dynamic e = null;
-            dynamic h = null;
+            dynamic service = null;
+            dynamic folder = null;
             dynamic definition = null;
             dynamic task = null;
             try {
-                e = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
-                e.Connect();
-                h = e.GetFolder("\\");
-                definition = Definition(e, run);
-                task = h.RegisterTaskDefinition(TaskName, definition, 6, System.Security.Principal.WindowsIdentity.GetCurrent().User.Value, null, 3, null);
-            } finally { Release(task); Release(definition); Release(h); Release(e); }
+                service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                service.Connect();
+                folder = service.GetFolder("\\");
+                definition = Definition(service, run);
+                task = folder.RegisterTaskDefinition(TaskName, definition, 6, System.Security.Principal.WindowsIdentity.GetCurrent().User.Value, null, 3, null);
+            } finally { Release(task); Release(definition); Release(folder); Release(service); }
         }
         // Exercise the real scheduler object model without registering anything.
         internal static string PreviewTaskXml(string run) {
-            dynamic e = null;
+            dynamic service = null;
             dynamic definition = null;
             try {
-                e = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
-                e.Connect();
-                definition = Definition(e, run);
+                service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                service.Connect();
+                definition = Definition(service, run);
                 return (string)definition.XmlText;
-            } finally { Release(definition); Release(e); }
+            } finally { Release(definition); Release(service); }
         }
         internal static string TestMissingTaskReadOnly() {
             if (!Missing(new FileNotFoundException()) || !Missing(new DirectoryNotFoundException()) ||
@@ -107,18 +107,18 @@ namespace RenbeRix {
                 throw new Exception("Mapped missing-task exception rejected");
             foreach (int hr in new[] { -2147024891, -2147216625, -2147216619 })
                 if (Missing(new COMException("fixture", hr))) throw new Exception("Real scheduler error hidden as absent task");
-            dynamic h = null, p = null, x = null;
+            dynamic service = null, folder = null, task = null;
             try {
-                h = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
-                h.Connect();
-                p = h.GetFolder("\\");
+                service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                service.Connect();
+                folder = service.GetFolder("\\");
                 string name = "Alrinia-ReadOnly-NotRegistered-" + Guid.NewGuid().ToString("N");
-                x = GetTaskOrNull(p, name);
-                if (x != null) throw new Exception("Unexpected probe task exists");
-                x = GetTaskOrNull(p, name);
-                if (x != null) throw new Exception("Repeated absent-task verification failed");
+                task = GetTaskOrNull(folder, name);
+                if (task != null) throw new Exception("Unexpected probe task exists");
+                task = GetTaskOrNull(folder, name);
+                if (task != null) throw new Exception("Repeated absent-task verification failed");
                 return "Real Windows Task Scheduler: missing task and repeated absence verification passed with production lookup. FileNotFoundException accepted; access/account/service failures remain errors. No task created or deleted.";
-            } finally { Release(x); Release(p); Release(h); }
+            } finally { Release(task); Release(folder); Release(service); }
         }
     }
 }
